@@ -14,7 +14,7 @@ namespace BriveTro.Portal
 {
     /// <summary>
     /// Portalul de probă: fișierele din /desktop/, pagina /dispozitiv, schimbul codului pe cheie,
-    /// cheia add-on-urilor și coada agentului (Mobil.cs).
+    /// cheia add-on-urilor, coada agentului (Mobil.cs) și pagina chatului (Asistent.cs).
     /// </summary>
     public sealed partial class Portal : IDisposable
     {
@@ -84,6 +84,7 @@ namespace BriveTro.Portal
             string ruta = r.Metoda + " " + r.Cale;
             if (r.Metoda == "GET" && r.Cale.StartsWith("/desktop/")) Fisier(r, r.Cale.Substring(9));
             else if (ruta == "GET /dispozitiv") PaginaDispozitiv(r);
+            else if (ruta == "GET /asistent") PaginaAsistent(r);
             else if (ruta == "POST /mobil/conectare") ConectareMobil(r);
             else if (ruta == "POST /api/dispozitiv/cheie-addon") CheieAddon(r);
             else CuCheie(r, ruta);

@@ -35,10 +35,6 @@ namespace BriveTro.Desktop.Tests
         public async Task CheiaDispozitivuluiMergePanaLaDeconectare()
         {
             Proba.Conecteaza();
-            var eu = await Api.CuJeton("GET", "/mobil/eu", null);
-            Assert.Equal(200, eu.Cod);
-            Assert.Contains("Proba", eu.Corp);
-
             int deconectari = 0;
             Action numara = () => deconectari++;
             Api.Deconectat += numara;

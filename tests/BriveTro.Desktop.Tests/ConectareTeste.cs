@@ -4,9 +4,40 @@ using Xunit;
 
 namespace BriveTro.Desktop.Tests
 {
-    /// <summary>Cheia add-on-urilor din cont: proba --cheie, „Ia cheia din cont” și pasul de după conectare.</summary>
+    /// <summary>
+    /// Conectarea calculatorului, cheia lipită de mână și cheia add-on-urilor din cont: proba
+    /// --cheie, „Ia cheia din cont” și pasul de după conectare.
+    /// </summary>
     public class ConectareTeste
     {
+        [Fact]
+        public async Task ConectareaPastreazaCheiaCuCareRaspundePortalul()
+        {
+            Cheie.StergeDispozitiv();
+            Assert.Equal("", Proba.Conecteaza(a => a));
+            Assert.Equal(200, (await Api.CuJeton("GET", "/mobil/eu", null)).Cod);
+        }
+
+        [Fact]
+        public void AdresaCuAltaStareSauFaraConectarePornitaNuSchimbaCheia()
+        {
+            string cheia = Proba.Conecteaza(), buna = null;
+            Assert.Equal("Conectarea nu se potrivește cu cea pornită din aplicație. Pornește-o din nou.",
+                Proba.Conecteaza(a => (buna = a).Replace("stare=", "stare=alta")));
+            Assert.Equal(cheia, Cheie.Dispozitiv);
+
+            // Încercarea s-a încheiat: nici adresa bună, venită acum, nu mai schimbă cheia.
+            Conectare.AdresaPrimita(buna);
+            Assert.False(Proba.Asteapta(() => Cheie.Dispozitiv != cheia, 2));
+        }
+
+        [Fact]
+        public void CheiaLipitaCaLinkSauSinguraDaAceeasiCheie()
+        {
+            Assert.Equal("daltelor-a1b2c3", Cheie.DinText(" https://brivetro.ro/mcp/daltelor-a1b2c3/sse?x=1"));
+            Assert.Equal("daltelor-a1b2c3", Cheie.DinText("daltelor-a1b2c3 "));
+        }
+
         [Fact]
         public async Task CheiaAddonVineDinContSiStaInCredentialManager()
         {

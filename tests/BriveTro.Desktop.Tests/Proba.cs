@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // Testele împart variabilele de mediu, portalul de probă și stările statice ale programului.
@@ -52,23 +53,30 @@ namespace BriveTro.Desktop.Tests
             return port;
         }
 
-        /// <summary>
-        /// Conectarea, cum o face omul în browser: /dispozitiv dă codul, /mobil/conectare îl
-        /// schimbă pe cheia dispozitivului, păstrată apoi ca în Conectare.
-        /// </summary>
+        /// <summary>Conectează calculatorul prin Conectare și întoarce cheia păstrată.</summary>
         public static string Conecteaza()
         {
-            string verificator = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-            string provocare;
-            using (var sha = SHA256.Create())
-                provocare = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(verificator))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            var intoarcere = Http.GetAsync(Portal.Adresa + "/dispozitiv?provocare=" + provocare + "&stare=s1&nume=Proba&platforma=windows").Result.Headers.Location;
-            string cod = Uri.UnescapeDataString(intoarcere.Query.Split('&')[0].Substring("?cod=".Length));
-            var corp = new JsonScriitor().Obiect().Text("cod", cod).Text("verificator", verificator).Text("versiune", Config.Versiune).GataObiect().ToString();
-            var r = Http.PostAsync(Portal.Adresa + "/mobil/conectare", new StringContent(corp)).Result;
-            string jeton = JsonCititor.Text(JsonCititor.Obiect(r.Content.ReadAsStringAsync().Result), "jeton");
-            Assert.True(Cheie.ScrieDispozitiv(jeton));
-            return jeton;
+            Assert.Equal("", Conecteaza(a => a));
+            return Cheie.Dispozitiv;
+        }
+
+        /// <summary>
+        /// Conectarea, cum o face programul: Conectare.PornesteAsync pune verificatorul, starea și
+        /// așteptarea (sub Mono deschiderea browserului aruncă după ele), portalul trimite înapoi
+        /// adresa ro.brivetro.app, care ajunge, trecută prin <paramref name="intoarcere"/>, la
+        /// Conectare.AdresaPrimita. Întoarce rezultatul încercării.
+        /// </summary>
+        public static string Conecteaza(Func<string, string> intoarcere)
+        {
+            _ = Conectare.PornesteAsync();
+            const BindingFlags Ascuns = BindingFlags.NonPublic | BindingFlags.Static;
+            object Camp(string nume) => typeof(Conectare).GetField(nume, Ascuns).GetValue(null);
+            var asteptare = (TaskCompletionSource<string>)Camp("_asteptare");
+            object provocare = typeof(Conectare).GetMethod("Provocare", Ascuns).Invoke(null, new[] { Camp("_verificator") });
+            var adresa = Http.GetAsync(Config.Portal + "/dispozitiv?provocare=" + provocare + "&stare=" + Camp("_stare") + "&platforma=windows").Result.Headers.Location;
+            Conectare.AdresaPrimita(intoarcere(adresa.OriginalString));
+            Assert.True(asteptare.Task.Wait(TimeSpan.FromSeconds(30)));
+            return asteptare.Task.Result;
         }
 
         /// <summary>O cerere cu cheia dispozitivului, din partea chatului.</summary>
