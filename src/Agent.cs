@@ -55,13 +55,16 @@ namespace BriveTro.Desktop
 
         private static void Bucla(int generatie)
         {
+            string respinsa = null;
             while (generatie == _generatie)
             {
                 try
                 {
-                    // Fără cheie nu se întreabă serverul: CuJeton ar anunța deconectarea.
-                    if (Cheie.Dispozitiv.Length == 0) { Thread.Sleep(Pauza); continue; }
+                    // Fără cheie, sau cu cheia respinsă deja (401), nu se întreabă serverul: CuJeton ar anunța din nou deconectarea.
+                    string cheie = Cheie.Dispozitiv;
+                    if (cheie.Length == 0 || cheie == respinsa) { Thread.Sleep(Pauza); continue; }
                     var r = Api.CuJeton("GET", "/mobil/agent/urmatoarea", null).GetAwaiter().GetResult();
+                    if (r.Cod == 401) respinsa = cheie;
                     // 204: așteptarea lungă s-a terminat fără nimic, se întreabă din nou.
                     if (r.Cod == 204) continue;
                     if (r.Cod != 200) { Thread.Sleep(Pauza); continue; }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,7 +39,7 @@ namespace BriveTro.Desktop.Tests
         {
             _agent = agent;
             // Alte teste pot lăsa calculatorul deconectat.
-            if (Proba.Cere(HttpMethod.Get, "/mobil/eu").StatusCode != System.Net.HttpStatusCode.OK) Proba.Conecteaza();
+            if (Proba.Cere(HttpMethod.Get, "/mobil/eu").StatusCode != HttpStatusCode.OK) Proba.Conecteaza();
         }
 
         [Fact]
@@ -127,6 +129,27 @@ namespace BriveTro.Desktop.Tests
 
             Proba.Cere(HttpMethod.Post, "/proba/raspuns", "{\"titlu\":\"Casa Pop\",\"text\":\"Scara e conformă.\",\"conv\":42}");
             Assert.True(Proba.Asteapta(() => { lock (_agent.Raspunsuri) return _agent.Raspunsuri.Contains(("Casa Pop", "Scara e conformă.", 42)); }));
+        }
+
+        [Fact]
+        public void DupaRevocareDeconectareaSeAnuntaODataSiComenzileMergDupaReconectare()
+        {
+            // Firele agentului oprite de alte teste se termină după cererea lor (cel mult 2 s).
+            Thread.Sleep(3000);
+            int deconectari = 0;
+            Action numara = () => Interlocked.Increment(ref deconectari);
+            Api.Deconectat += numara;
+            try
+            {
+                // Contul revocă calculatorul din afara programului; cheia rămâne păstrată pe el.
+                Assert.Equal(HttpStatusCode.OK, Proba.Cere(HttpMethod.Post, "/mobil/deconectare", "{}").StatusCode);
+                Assert.True(Proba.Asteapta(() => deconectari > 0, 5));
+                Thread.Sleep(5000);
+                Assert.Equal(1, deconectari);
+            }
+            finally { Api.Deconectat -= numara; }
+            Proba.Conecteaza();
+            Assert.Equal(Config.Versiune, JsonCititor.Text(Proba.Comanda("{\"comanda\":\"stare\"}"), "versiune"));
         }
 
         [Fact]
