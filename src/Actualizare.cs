@@ -96,9 +96,9 @@ namespace BriveTro.Desktop
         /// <summary>Îi spune instalatorului să pună versiunea nouă peste cea veche.</summary>
         public static void Instaleaza(bool ascuns)
         {
-            // The file may have been removed since the check. In that case nothing starts and the
-            // application keeps running.
-            if (_pregatit == null || !System.IO.File.Exists(_pregatit)) return;
+            // The file may have been removed since the check. In that case nothing starts, the
+            // application keeps running and the next check downloads the installer again.
+            if (_pregatit == null || !System.IO.File.Exists(_pregatit)) { _pregatit = null; return; }
             Jurnal.Scrie("actualizare: instalez " + _versiunePregatita + (ascuns ? " (linga ceas)" : ""));
             Process.Start(new ProcessStartInfo(_pregatit,
                 "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /ACTUALIZARE=" + (ascuns ? "ascuns" : "vizibil"))

@@ -209,9 +209,10 @@ namespace BriveTro.Desktop
                 // stall the script.
                 var iesire = pr.StandardOutput.ReadToEndAsync();
                 var erori = pr.StandardError.ReadToEndAsync();
-                // Waits at most 90 seconds; after that whatever output exists is judged and the
-                // process is not killed.
-                await Task.Run(() => pr.WaitForExit(90000));
+                // Waits at most 90 seconds. A script still running then is not killed and its output,
+                // which ends only when it exits, is not awaited: the install is not reported as done.
+                if (!await Task.Run(() => pr.WaitForExit(90000)))
+                    return Tuple.Create(false, "Instalatorul lucrează încă după 90 de secunde; verifică add-on-ul în program.");
 
                 string txt = (await iesire) + "\n" + (await erori);
                 Jurnal.Scrie("addon (distanta): " + txt.Replace("\r", " ").Replace("\n", " ").Trim());

@@ -57,8 +57,14 @@ namespace BriveTro.Desktop
                 if (w < 50 || h < 50) return null;
 
                 var bitmap = new Bitmap(w, h, PixelFormat.Format24bppRgb);
-                using (Graphics g = Graphics.FromImage(bitmap))
-                    g.CopyFromScreen(r.L, r.T, 0, 0, new Size(w, h), CopyPixelOperation.SourceCopy);
+                try
+                {
+                    using (Graphics g = Graphics.FromImage(bitmap))
+                        g.CopyFromScreen(r.L, r.T, 0, 0, new Size(w, h), CopyPixelOperation.SourceCopy);
+                }
+                // A failed copy (locked workstation, secure desktop) frees the bitmap before the
+                // catch below returns null.
+                catch { bitmap.Dispose(); throw; }
                 return bitmap;
             }
             catch (Exception e)

@@ -50,8 +50,12 @@ namespace BriveTro.Desktop
                 return;
             }
             // The exchange runs off the calling thread. TrySetResult makes a second address for
-            // the same attempt harmless.
-            Task.Run(async () => pornita.TrySetResult(await SchimbaAsync(adresa)));
+            // the same attempt harmless; an exchange that throws also ends the attempt.
+            Task.Run(async () =>
+            {
+                try { pornita.TrySetResult(await SchimbaAsync(adresa)); }
+                catch (Exception ex) { Jurnal.Eroare("conectare", ex); pornita.TrySetResult("Conectarea n-a mers. Pornește-o din nou."); }
+            });
         }
 
         private static async Task<string> SchimbaAsync(string adresa)

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
-using System.Reflection;
+using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -117,7 +117,7 @@ namespace BriveTro.Desktop
             {
                 // The current exe location is written on each call, so after the program moves,
                 // the next start points links to the new path.
-                var exe = Assembly.GetExecutingAssembly().Location;
+                var exe = Process.GetCurrentProcess().MainModule.FileName;
                 using (var cheie = Registry.CurrentUser.CreateSubKey(@"Software\Classes\ro.brivetro.app"))
                 {
                     cheie.SetValue("", "URL:Brivetro");

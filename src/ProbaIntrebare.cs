@@ -144,9 +144,12 @@ document.addEventListener('drop',function(e){e.preventDefault();
             Camp(r, "trimisa", ok + " dupa " + Math.Round((DateTime.UtcNow - t0).TotalMilliseconds) + " ms");
 
             // ExecuteScriptAsync returns JSON, so its result is spliced into the report unquoted.
-            r.Append("\"primit\":").Append(await web.CoreWebView2.ExecuteScriptAsync("window.__primit")).Append(',');
-            r.Append("\"text_identic\":").Append(await web.CoreWebView2.ExecuteScriptAsync(
-                "window.__primit&&window.__primit.text===" + JsonScriitor.SirJson(text))).Append(',');
+            // Each result is awaited before its key is written, so a failed call leaves no bare key.
+            string primit = await web.CoreWebView2.ExecuteScriptAsync("window.__primit");
+            r.Append("\"primit\":").Append(primit).Append(',');
+            string identic = await web.CoreWebView2.ExecuteScriptAsync(
+                "window.__primit&&window.__primit.text===" + JsonScriitor.SirJson(text));
+            r.Append("\"text_identic\":").Append(identic).Append(',');
 
             // 5 — aceeași cerere pentru altă pagină decât cea încărcată: trebuie refuzată.
             bool altaPagina = await PuntePagina.TrimiteAsync(web.CoreWebView2, cerere, "https://cont.exemplu.example/asistent");
@@ -160,7 +163,8 @@ document.addEventListener('drop',function(e){e.preventDefault();
                 await Trage(metin, fer);
                 // Gives the page's drop handler time to fill window.__drop before it is read.
                 await Task.Delay(500);
-                r.Append("\"drop\":").Append(await web.CoreWebView2.ExecuteScriptAsync("window.__drop")).Append(',');
+                string drop = await web.CoreWebView2.ExecuteScriptAsync("window.__drop");
+                r.Append("\"drop\":").Append(drop).Append(',');
             }
 
             fer.Close();

@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using System.Reflection;
+using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -36,7 +36,7 @@ namespace BriveTro.Desktop
             _icon = new NotifyIcon
             {
                 Text = NumeRun,
-                Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location),
+                Icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName),
                 Visible = true,
             };
             var meniu = new ContextMenuStrip();
@@ -152,7 +152,7 @@ namespace BriveTro.Desktop
                     // Registry errors are logged and swallowed so toggling the menu never throws.
                     using var k = Registry.CurrentUser.CreateSubKey(CheieRun);
                     if (value)
-                        k.SetValue(NumeRun, "\"" + Assembly.GetExecutingAssembly().Location + "\" --ascuns");
+                        k.SetValue(NumeRun, "\"" + Process.GetCurrentProcess().MainModule.FileName + "\" --ascuns");
                     else
                         k.DeleteValue(NumeRun, false);
                     Jurnal.Scrie("tava: pornirea odata cu Windows " + (value ? "pornita" : "oprita"));

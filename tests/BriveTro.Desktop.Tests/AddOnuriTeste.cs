@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -79,6 +80,33 @@ namespace BriveTro.Desktop.Tests
             rez = await AddOnuri.InstaleazaAsync(p, new AddOnuri.Pachet { Cale = "/desktop/archicad-28.zip", Sha256 = sha });
             Assert.Equal("apx 28", File.ReadAllText(Path.Combine(Pachete, "archicad-28", "Add-On", "DALTELOR.apx")));
             Assert.Equal("Fără acordul de administrator nu pot pune add-on-ul în dosarul lui Archicad.", rez);
+        }
+
+        [Fact]
+        public async Task InstalareaDinChatCitesteScriptulSiNuAsteaptaMaiMultDe90DeSecunde()
+        {
+            string sha = Proba.FisierSite("revit-chat.zip", Zip("instaleaza.ps1", "ps1"));
+            Proba.Catalog("{\"programe\":{\"revit\":{\"versiune\":\"1.2\",\"pachete\":[{\"platforma\":\"windows\",\"an\":2025,\"cale\":\"/desktop/revit-chat.zip\",\"sha256\":\"" + sha + "\"}]}}}");
+            // powershell.exe de probă: după DALTELOR_PROBA_PAUZA secunde scrie rândul instalatorului.
+            string bin = Directory.CreateDirectory(Path.Combine(Proba.Dosar, "bin")).FullName, cale = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "powershell.exe"), "#!/bin/sh\nsleep $DALTELOR_PROBA_PAUZA\necho 'DALTELOR e instalat pentru Revit 2025.'\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(bin, "powershell.exe") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + cale);
+            try
+            {
+                Environment.SetEnvironmentVariable("DALTELOR_PROBA_PAUZA", "0");
+                var rez = await AddOnuri.InstaleazaDeLaDistantaAsync(Cad("revit", 2025), null);
+                Assert.Equal(true, rez["ok"]);
+                Assert.Equal("DALTELOR e instalat pentru Revit 2025.", rez["mesaj"]);
+
+                // Scriptul care lucrează încă după 90 s nu ține cererea pe loc și nu trece drept reușit.
+                Environment.SetEnvironmentVariable("DALTELOR_PROBA_PAUZA", "100");
+                var ceas = Stopwatch.StartNew();
+                rez = await AddOnuri.InstaleazaDeLaDistantaAsync(Cad("revit", 2025), null);
+                Assert.True(ceas.Elapsed < TimeSpan.FromSeconds(95));
+                Assert.Equal(false, rez["ok"]);
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", cale); }
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -29,6 +31,28 @@ namespace BriveTro.Desktop.Tests
             // Încercarea s-a încheiat: nici adresa bună, venită acum, nu mai schimbă cheia.
             Conectare.AdresaPrimita(buna);
             Assert.False(Proba.Asteapta(() => Cheie.Dispozitiv != cheia, 2));
+        }
+
+        [Fact]
+        public void RaspunsulStricatLaSchimbIncheieConectareaCuMesajSiLasaCheia()
+        {
+            string cheia = Proba.Conecteaza();
+            // Un portal captiv răspunde 200 cu o pagină HTML în locul JSON-ului cu jetonul.
+            var captiv = new HttpListener();
+            string adresa = "http://127.0.0.1:" + Proba.PortLiber() + "/";
+            captiv.Prefixes.Add(adresa);
+            captiv.Start();
+            Task.Run(() =>
+            {
+                var c = captiv.GetContext();
+                byte[] pagina = Encoding.UTF8.GetBytes("<html>Autentificare Wi-Fi</html>");
+                c.Response.OutputStream.Write(pagina, 0, pagina.Length);
+                c.Response.Close();
+            });
+            Environment.SetEnvironmentVariable("DALTELOR_MCP", adresa);
+            try { Assert.Equal("Conectarea n-a mers. Pornește-o din nou.", Proba.Conecteaza(a => a)); }
+            finally { Environment.SetEnvironmentVariable("DALTELOR_MCP", Proba.Portal.Adresa); captiv.Close(); }
+            Assert.Equal(cheia, Cheie.Dispozitiv);
         }
 
         [Fact]
