@@ -209,8 +209,9 @@ namespace BriveTro.Desktop
                 // stall the script.
                 var iesire = pr.StandardOutput.ReadToEndAsync();
                 var erori = pr.StandardError.ReadToEndAsync();
-                // Waits at most 90 seconds. A script still running then is not killed and its output,
-                // which ends only when it exits, is not awaited: the install is not reported as done.
+                // Waits at most 90 seconds. A script still running then is not killed, and its
+                // output, which ends only when it exits, is not awaited: the install is not
+                // reported as done.
                 if (!await Task.Run(() => pr.WaitForExit(90000)))
                     return Tuple.Create(false, "Instalatorul lucrează încă după 90 de secunde; verifică add-on-ul în program.");
 
