@@ -78,29 +78,29 @@ namespace BriveTro.Desktop
             // căutarea, calea primului id găsit și a unuia care nu există, listarea primei rădăcini.
             if (args.Length >= 3 && args[0] == "--fisiere")
             {
-                var rfld = new StringBuilder("{");
-                rfld.Append("\"refuz_c\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(@"C:\"))).Append(',');
-                rfld.Append("\"refuz_profil\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)))).Append(',');
-                rfld.Append("\"refuz_appdata\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)))).Append(',');
-                rfld.Append("\"radacini\":").Append(DosarePermise.Listeaza("")).Append(',');
+                var raport = new StringBuilder("{");
+                raport.Append("\"refuz_c\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(@"C:\"))).Append(',');
+                raport.Append("\"refuz_profil\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)))).Append(',');
+                raport.Append("\"refuz_appdata\":").Append(JsonScriitor.SirJson(DosarePermise.Verifica(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)))).Append(',');
+                raport.Append("\"radacini\":").Append(DosarePermise.Listeaza("")).Append(',');
                 // The second argument is the search term, with no extra filters.
                 string cauta = DosarePermise.Cauta(args[2], new string[0]);
-                rfld.Append("\"cauta\":").Append(cauta).Append(',');
-                var laCauta = JsonCititor.Obiect(cauta);
-                object ofCauta; var fisierele = laCauta.TryGetValue("fisiere", out ofCauta) ? ofCauta as List<object> : null;
+                raport.Append("\"cauta\":").Append(cauta).Append(',');
+                var rezultatCauta = JsonCititor.Obiect(cauta);
+                var fisierele = rezultatCauta.TryGetValue("fisiere", out var valoareFisiere) ? valoareFisiere as List<object> : null;
                 // If the search finds nothing, an empty id is passed, and its NULL result is
                 // written as the text "NULL".
                 var primul = fisierele != null && fisierele.Count > 0 ? JsonCititor.Text(fisierele[0] as Dictionary<string, object>, "id") : "";
-                rfld.Append("\"cale_primul\":").Append(JsonScriitor.SirJson(DosarePermise.CaleFisier(primul) ?? "NULL")).Append(',');
+                raport.Append("\"cale_primul\":").Append(JsonScriitor.SirJson(DosarePermise.CaleFisier(primul) ?? "NULL")).Append(',');
                 // A made-up id checks that unknown ids resolve to no path.
-                rfld.Append("\"cale_inventat\":").Append(JsonScriitor.SirJson(DosarePermise.CaleFisier("f0000000000000") ?? "NULL")).Append(',');
+                raport.Append("\"cale_inventat\":").Append(JsonScriitor.SirJson(DosarePermise.CaleFisier("f0000000000000") ?? "NULL")).Append(',');
                 string radacini = DosarePermise.Listeaza("");
-                var laRad = JsonCititor.Obiect(radacini);
-                object ofRad; var intrariRad = laRad.TryGetValue("intrari", out ofRad) ? ofRad as List<object> : null;
+                var rezultatRadacini = JsonCititor.Obiect(radacini);
+                var intrariRad = rezultatRadacini.TryGetValue("intrari", out var valoareIntrari) ? valoareIntrari as List<object> : null;
                 var idRad = intrariRad != null && intrariRad.Count > 0 ? JsonCititor.Text(intrariRad[0] as Dictionary<string, object>, "id") : "";
-                rfld.Append("\"listare_radacina\":").Append(DosarePermise.Listeaza(idRad));
-                rfld.Append("}");
-                File.WriteAllText(args[1], rfld.ToString(), new UTF8Encoding(false));
+                raport.Append("\"listare_radacina\":").Append(DosarePermise.Listeaza(idRad));
+                raport.Append("}");
+                File.WriteAllText(args[1], raport.ToString(), new UTF8Encoding(false));
                 return 0;
             }
             if (args.Length >= 2 && args[0] == "--intrebare-rapida")
