@@ -83,18 +83,18 @@ document.addEventListener('drop',function(e){e.preventDefault();
 
             // 2 — captura ecranului real, cu timpul ei.
             var t0 = DateTime.UtcNow;
-            var bloc = await Task.Run(() => Captura.EcranulCursorului());
+            var ecran = await Task.Run(() => Captura.EcranulCursorului());
             double ms = (DateTime.UtcNow - t0).TotalMilliseconds;
             Task<byte[]> jpeg = null;
-            if (bloc != null)
+            if (ecran != null)
             {
-                Camp(r, "captura", bloc.Width + "x" + bloc.Height + " in " + Math.Round(ms) + " ms");
+                Camp(r, "captura", ecran.Width + "x" + ecran.Height + " in " + Math.Round(ms) + " ms");
                 // The bitmap is disposed inside the task once encoded, and the same task is reused
                 // below, so the encoding runs only once.
-                jpeg = Task.Run(() => { using (bloc) return Captura.Jpeg(bloc); });
-                var todisk = await jpeg;
-                File.WriteAllBytes(Path.Combine(dosar, "ecran.jpg"), todisk);
-                Camp(r, "jpeg_octeti", todisk.Length.ToString());
+                jpeg = Task.Run(() => { using (ecran) return Captura.Jpeg(ecran); });
+                var octetiJpeg = await jpeg;
+                File.WriteAllBytes(Path.Combine(dosar, "ecran.jpg"), octetiJpeg);
+                Camp(r, "jpeg_octeti", octetiJpeg.Length.ToString());
             }
             else Camp(r, "captura", "NULL");
 
@@ -108,11 +108,11 @@ document.addEventListener('drop',function(e){e.preventDefault();
             var html = Path.Combine(dosar, "proba-pagina.html");
             File.WriteAllText(html, Pagina, new UTF8Encoding(false));
 
-            var fer = new Window { Title = "proba daltelorPrimeste", Width = 600, Height = 420, Left = 420, Top = 120,
+            var fereastra = new Window { Title = "proba daltelorPrimeste", Width = 600, Height = 420, Left = 420, Top = 120,
                 Topmost = true, WindowStartupLocation = WindowStartupLocation.Manual };
             var web = new Microsoft.Web.WebView2.Wpf.WebView2();
-            fer.Content = web;
-            fer.Show();
+            fereastra.Content = web;
+            fereastra.Show();
             // A separate user data folder under temp keeps the test's WebView2 profile apart from
             // the app's own.
             var mediu = await CoreWebView2Environment.CreateAsync(null,
@@ -158,16 +158,16 @@ document.addEventListener('drop',function(e){e.preventDefault();
             // 6 — tragerea unui fișier în fereastră, verificată apoi din pagina însăși.
             if (intrari)
             {
-                var metin = Path.Combine(dosar, "tras-in-chat.txt");
-                File.WriteAllText(metin, "fisier tras in chat");
-                await Trage(metin, fer);
+                var fisierTras = Path.Combine(dosar, "tras-in-chat.txt");
+                File.WriteAllText(fisierTras, "fisier tras in chat");
+                await Trage(fisierTras, fereastra);
                 // Gives the page's drop handler time to fill window.__drop before it is read.
                 await Task.Delay(500);
                 string drop = await web.CoreWebView2.ExecuteScriptAsync("window.__drop");
                 r.Append("\"drop\":").Append(drop).Append(',');
             }
 
-            fer.Close();
+            fereastra.Close();
             // Releases the global hotkey registered in step 1 so it does not outlive the test.
             Scurtatura.Opreste();
         }
@@ -219,12 +219,12 @@ document.addEventListener('drop',function(e){e.preventDefault();
 
         private static void Mouse(int x, int y, uint fel)
         {
-            var e = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            var ecran = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
             var i = new INPUT { type = 0 };
             // Absolute SendInput coordinates run from 0 to 65535 across the primary screen; on a
             // 1920-wide screen, x = 959 maps to 959 × 65535 / 1919 ≈ 32750.
-            i.mi.dx = x * 65535 / (e.Width - 1);
-            i.mi.dy = y * 65535 / (e.Height - 1);
+            i.mi.dx = x * 65535 / (ecran.Width - 1);
+            i.mi.dy = y * 65535 / (ecran.Height - 1);
             // 0x8000 makes the coordinates absolute and 0x0001 adds a move, so each call also
             // positions the cursor before any press or release flag.
             i.mi.dwFlags = 0x8000 | 0x0001 | fel;
@@ -233,11 +233,11 @@ document.addEventListener('drop',function(e){e.preventDefault();
 
         private static void Tastele(ushort[] taste)
         {
-            var e = new List<INPUT>();
-            foreach (var t in taste) e.Add(new INPUT { type = 1, ki = { wVk = t } });
+            var evenimente = new List<INPUT>();
+            foreach (var t in taste) evenimente.Add(new INPUT { type = 1, ki = { wVk = t } });
             for (int i = taste.Length - 1; i >= 0; i--)
-                e.Add(new INPUT { type = 1, ki = { wVk = taste[i], dwFlags = 0x0002 } });
-            SendInput((uint)e.Count, e.ToArray(), Marshal.SizeOf(typeof(INPUT)));
+                evenimente.Add(new INPUT { type = 1, ki = { wVk = taste[i], dwFlags = 0x0002 } });
+            SendInput((uint)evenimente.Count, evenimente.ToArray(), Marshal.SizeOf(typeof(INPUT)));
         }
 
         // ----- SendInput: tipul la offset 0, uniunea mouse/tastatură la offset 8.
