@@ -43,8 +43,8 @@ namespace BriveTro.Desktop
                         string tinta;
                         try
                         {
-                            dynamic track = shell.CreateShortcut(lnk.FullName);
-                            tinta = (string)track.TargetPath;
+                            dynamic legatura = shell.CreateShortcut(lnk.FullName);
+                            tinta = legatura.TargetPath;
                         }
                         catch (Exception) { continue; }
                         // Shortcuts whose target no longer exists are dropped, so every listed id

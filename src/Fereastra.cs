@@ -253,20 +253,20 @@ namespace BriveTro.Desktop
                 _corp.Children.Add(_web);
 
                 await _web.EnsureCoreWebView2Async(mediu);
-                var nw = _web.CoreWebView2;
+                var core = _web.CoreWebView2;
                 // Developer tools are enabled only when DALTELOR_MCP is set in the environment.
-                nw.Settings.AreDevToolsEnabled = Environment.GetEnvironmentVariable("DALTELOR_MCP") != null;
-                nw.Settings.IsStatusBarEnabled = false;
+                core.Settings.AreDevToolsEnabled = Environment.GetEnvironmentVariable("DALTELOR_MCP") != null;
+                core.Settings.IsStatusBarEnabled = false;
                 _web.AllowExternalDrop = true;
                 // Registered before the first Navigate, so DALTELOR already exists when the page's
                 // own scripts run.
-                await nw.AddScriptToExecuteOnDocumentCreatedAsync(Puntea);
+                await core.AddScriptToExecuteOnDocumentCreatedAsync(Puntea);
 
-                nw.WebMessageReceived += MesajPrimit;
+                core.WebMessageReceived += MesajPrimit;
                 // New-window requests never open a second WebView; they go through Deschide, which
                 // accepts only http and https.
-                nw.NewWindowRequested += (s, e) => { e.Handled = true; Deschide(e.Uri); }; // target=_blank
-                nw.PermissionRequested += (s, e) =>
+                core.NewWindowRequested += (s, e) => { e.Handled = true; Deschide(e.Uri); }; // target=_blank
+                core.PermissionRequested += (s, e) =>
                 {
                     // The microphone is granted only to assistant pages; every other permission
                     // request keeps WebView2's default handling.
@@ -274,7 +274,7 @@ namespace BriveTro.Desktop
                         && e.Uri.StartsWith(Config.Portal + "/asistent", StringComparison.OrdinalIgnoreCase))
                         e.State = CoreWebView2PermissionState.Allow;
                 };
-                nw.NavigationStarting += (s, e) =>
+                core.NavigationStarting += (s, e) =>
                 {
                     // Any navigation outside the assistant pages is cancelled and handed to the
                     // system browser, so the embedded view only ever shows the assistant; links
@@ -284,7 +284,7 @@ namespace BriveTro.Desktop
                 };
                 // fără nimic din asta aici, o pagină care nu se încarcă arată ca minute
                 // întregi de fereastră goală, iar jurnalul tace
-                nw.NavigationCompleted += async (s, e) =>
+                core.NavigationCompleted += async (s, e) =>
                 {
                     Jurnal.Scrie("chat: pagina " + (e.IsSuccess ? "incarcata" : "NEINCARCATA (" + e.WebErrorStatus + ")"));
                     // probă, nu produs: doar cu variabila pusă la pornire
@@ -297,7 +297,7 @@ namespace BriveTro.Desktop
                         await _web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, f);
                     Jurnal.Scrie("chat: captura salvata");
                 };
-                nw.Navigate(Config.Portal + "/asistent?mod=desktop");
+                core.Navigate(Config.Portal + "/asistent?mod=desktop");
             }
             catch (Exception e)
             {
