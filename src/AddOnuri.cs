@@ -42,7 +42,7 @@ namespace BriveTro.Desktop
         {
             if (!catalog.TryGetValue("programe", out var pg) || !(pg is Dictionary<string, object> programe)) return null;
             if (!programe.TryGetValue(p.Fel, out var pr) || !(pr is Dictionary<string, object> versiuni)) return null;
-            string prg = JsonCititor.Text(versiuni, "versiune");
+            string versiuneProgram = JsonCititor.Text(versiuni, "versiune");
 
             if (!versiuni.TryGetValue("pachete", out var pc) || !(pc is List<object> pachete)) return null;
             foreach (var x in pachete.OfType<Dictionary<string, object>>())
@@ -63,7 +63,7 @@ namespace BriveTro.Desktop
                 {
                     Cale = JsonCititor.Text(x, "cale"),
                     Sha256 = JsonCititor.Text(x, "sha256"),
-                    Versiune = JsonCititor.Text(x, "versiune") is string v && v.Length > 0 ? v : prg
+                    Versiune = JsonCititor.Text(x, "versiune") is string v && v.Length > 0 ? v : versiuneProgram
                 };
             }
             return null;
@@ -107,19 +107,14 @@ namespace BriveTro.Desktop
             if (Directory.Exists(desfacut)) Directory.Delete(desfacut, true);
             ZipFile.ExtractToDirectory(fisier, desfacut);
 
-            string raspuns;
             if (p.Fel == "archicad")
             {
                 // Archicad: DALTELOR.apx se copiază în dosarul lui de add-on-uri.
-                raspuns = InstaleazaArchicad(p, desfacut);
+                return InstaleazaArchicad(p, desfacut);
             }
-            else
-            {
-                // This script runs in a visible window and returns "" once it ends. Success is not
-                // read from its output.
-                raspuns = await RuleazaScriptulAsync(desfacut);
-            }
-            return raspuns;
+            // This script runs in a visible window and returns "" once it ends. Success is not
+            // read from its output.
+            return await RuleazaScriptulAsync(desfacut);
         }
 
         /// <summary>La cererea de la distanță: instalează add-on-ul și întoarce rezultatul.</summary>
