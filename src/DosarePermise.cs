@@ -130,7 +130,7 @@ namespace BriveTro.Desktop
                             string relativ = f.FullName.Substring(radacina.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             if (!cuvinte.All(c => relativ.ToLowerInvariant().Contains(c))) continue;
                             if (extensii.Count > 0 && !extensii.Contains(f.Extension.ToLowerInvariant())) continue;
-                            Fisier_(j, f).Text("dosar", Path.GetDirectoryName(relativ) ?? "").GataObiect();
+                            Fisier_(j, f).Text("loc", Path.GetDirectoryName(relativ) ?? "").GataObiect();
                             if (++gasite >= MaxRezultate) break;
                         }
                     }

@@ -53,7 +53,8 @@ namespace BriveTro.Desktop.Tests
                 var gasite = Lista(DosarePermise.Cauta("memoriu", new string[0]), "fisiere");
                 var memoriu = Assert.Single(gasite);
                 Assert.Equal("Memoriu tehnic.docx", JsonCititor.Text(memoriu, "nume"));
-                Assert.Equal("Casa Pop", JsonCititor.Text(memoriu, "dosar"));
+                Assert.Equal("Casa Pop", JsonCititor.Text(memoriu, "loc"));
+                Assert.Equal(false, memoriu["dosar"]);
                 Assert.Equal(7, JsonCititor.Intreg(memoriu, "marime"));
                 Assert.Matches("^f[0-9a-f]{13}$", JsonCititor.Text(memoriu, "id"));
                 Assert.Equal(Path.Combine(d, "Casa Pop", "Memoriu tehnic.docx"), DosarePermise.CaleFisier(JsonCititor.Text(memoriu, "id")));
